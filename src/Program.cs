@@ -6,7 +6,7 @@ using System.Text;
 using System.Windows.Forms;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using NDesk.Options;
+using Mono.Options;
 using System.DirectoryServices;
 using System.Drawing.Imaging;
 using System;
@@ -50,7 +50,7 @@ namespace ADThumbnails
         /// Re-signing with a different key requires updating this value, or every start ends at the
         /// corrupt-file message.
         /// </summary>
-        public static string sigpk = "MIICCgKCAgEAxMugV9IR4r6LnzPVG/xdDGvZcL2IbJ2R3JztKpd2RIi+xZvufkNDE3O3YBEXZMBoh04cz5Fwg06LBkg2kORb1IiFsXZud0/J2wZmDMHYLTL4ZsRpeDyUDZyd7CWhd4CU01t6989p4AxcLHW3Q/M3jvy0KR0+wVPHX7S5Lba2Ec9qjp993bZtHC1dzQ3gPRHDqNF/qBF5r4I8fkjmEv7+9rJvOFkrrrYnTJxls7YH9c8WGmM3kpxt1x7lnf1Tn6I5NgZefSQy3TXOeKjsD5fWs+EKrMc+ER8eojG/pNzyy7eiD6KJqE+UcR4/RMDFED98q/aES6Iejnzm3W+sysueG18uUbeAzqius0nztrYdIuzXez27dsM8mbPJjVhAe96EXM6gBVloKnJFW/hcPmcsfttYtqAH3zWnRZ1AuDKc/AA50ZtXgxr8x7v2T5pfBamBenVO4heO0d6PyqBUx562a4/4szmM7o/zuifqmtKWyI0Yag0BdCob8BLgjj5p648IhNLCcYVF9o3DnrNxZDAD2NkoWbjuIHig0AQeOiM/QMTdJsCWuiiMrOAjVkrynA4QUV7IsWGZb1OA3JGxp+tQisVdmeVWs+metCmMjfXgqehCueMYalQK9CgawsiOjaH+p8x8dHd951sYZkpXwb9NXWi2L5cw969AvucYzwAc+uMCAwEAAQ==";
+        public static string sigpk = "MIGJAoGBALWK+pZaXLP3kM/y0lXCBMI/rVR1OWBeJwttODvRRw4LdVyNYaOg4Y4msgkF6YzdkAp/A7OuwZeJFMlDV0buwKY0r8T70u8lOiFPn1q82OoDxR1EoP6rtRovqFf4vNJ1FHnvSkGrWHHvXgb8huMGH5PvcflGKKzFu2jP88xnzLtjAgMBAAE=";
         public static string licensestring = string.Empty;
         public static string licenseduser = string.Empty;
         public static bool licensed = false;
