@@ -76,7 +76,7 @@ namespace System.DirectoryServices
                 var attr = new LdapAttribute(p.Key);
                 foreach (object v in p.Value.values)
                 {
-                    if (v is byte[]) attr.addValue((sbyte[])(Array)v);
+                    if (v is byte[]) attr.addValue(Copy<sbyte>((byte[])v));
                     else attr.addValue(v.ToString());
                 }
                 mods.Add(new LdapModification(LdapModification.REPLACE, attr));
@@ -122,8 +122,18 @@ namespace System.DirectoryServices
         internal static object[] Values(LdapAttribute a, HashSet<string> binary)
         {
             if (binary.Contains(LdapAttribute.getBaseName(a.Name)))
-                return a.ByteValueArray.Select(b => (object)(byte[])(Array)b).ToArray();
+                return a.ByteValueArray.Select(b => (object)Copy<byte>(b)).ToArray();
             return a.StringValueArray;
+        }
+
+        /// <summary>
+        /// Novell.Directory.Ldap holds binary values as sbyte[]: copy them to and from byte[].
+        /// </summary>
+        static T[] Copy<T>(Array bytes)
+        {
+            var copy = new T[bytes.Length];
+            Buffer.BlockCopy(bytes, 0, copy, 0, bytes.Length);
+            return copy;
         }
     }
 
