@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.DirectoryServices;
 using System.Drawing;
 using System.IO;
@@ -45,6 +46,18 @@ namespace ADThumbnails.Tests
             using (var exported = new Bitmap(Path.Combine(folder, "jroe.png"))) Assert.Equal(96, exported.Width);
             Assert.Contains("Max Mustermann: Index was out of range", log);
             Assert.False(File.Exists(Path.Combine(folder, "mmustermann.png")));
+        }
+
+        [Fact]
+        public void AMalformedOptionShowsItsMessageAndExits()
+        {
+            using (Process program = Process.Start(new ProcessStartInfo("mono", "\"" + Program.ExeFileName + "\" --operation") { UseShellExecute = false }))
+            using (Process answer = Process.Start(new ProcessStartInfo("timeout", "60 xdotool search --sync --name \"^Your attention is required$\" key --window %1 Return") { UseShellExecute = false, RedirectStandardError = true }))
+            {
+                answer.WaitForExit();
+                Assert.Equal(0, answer.ExitCode);
+                Assert.True(program.WaitForExit(60000), "the program went on after the message");
+            }
         }
 
         [Fact]
