@@ -103,22 +103,29 @@ namespace ADThumbnails
         private void btnChangePhoto_Click(object sender, System.EventArgs e)
         {
             if (lstResults.SelectedIndex < 0 || openFileDialog1.ShowDialog(this) != DialogResult.OK) return;
-            SearchResult result = results[lstResults.SelectedIndex];
-            String msg;
+            Image image;
             using (Bitmap original = new Bitmap(openFileDialog1.FileName))
             {
-                Functions.setThumbnailForUser(result.Path, Functions.ResizeBitmap(original, new Size(96, 96)), out msg);
+                image = Functions.ResizeBitmap(original, new Size(96, 96));
             }
-            MessageBox.Show(msg, Program.Name);
-            showPhoto(Functions.getThumbnailFromUser(result.Path));
+            setPhoto(image);
         }
 
         private void btnRemovePhoto_Click(object sender, System.EventArgs e)
         {
             if (lstResults.SelectedIndex < 0) return;
+            setPhoto(null);
+        }
+
+        /// <summary>
+        /// Writes the selected account's photo (null clears it), shows the outcome and then the
+        /// photo as stored.
+        /// </summary>
+        private void setPhoto(Image image)
+        {
             SearchResult result = results[lstResults.SelectedIndex];
             String msg;
-            Functions.setThumbnailForUser(result.Path, null, out msg);
+            Functions.setThumbnailForUser(result.Path, image, out msg);
             MessageBox.Show(msg, Program.Name);
             showPhoto(Functions.getThumbnailFromUser(result.Path));
         }

@@ -52,7 +52,7 @@ namespace ADThumbnails.Tests
         public void AMalformedOptionShowsItsMessageAndExits()
         {
             using (Process program = Process.Start(new ProcessStartInfo("mono", "\"" + Program.ExeFileName + "\" --operation") { UseShellExecute = false }))
-            using (Process answer = Process.Start(new ProcessStartInfo("timeout", "60 xdotool search --sync --name \"^Your attention is required$\" key --window %1 Return") { UseShellExecute = false, RedirectStandardError = true }))
+            using (Process answer = Process.Start(new ProcessStartInfo("timeout", "60 xdotool search --sync --onlyvisible --name \"^Your attention is required$\" key --window %1 Return") { UseShellExecute = false, RedirectStandardError = true }))
             {
                 answer.WaitForExit();
                 Assert.Equal(0, answer.ExitCode);
