@@ -71,7 +71,8 @@ namespace ADThumbnails
         }
         /// <summary>
         /// Picks the largest unit the value strictly exceeds. 1536 gives "1.50 KB". Exactly 1024 is
-        /// not greater than the KB unit, so it gives "1024.00 Bytes". Zero gives "0 Bytes".
+        /// not greater than the KB unit, so it gives "1024.00 Bytes". Zero and one give "0 Bytes" and
+        /// "1 Bytes".
         /// </summary>
         public static string FormatBytes(long bytes)
         {
@@ -83,7 +84,7 @@ namespace ADThumbnails
                     return string.Format("{0:F2} {1}", decimal.Divide(bytes, unit), suffix);
                 unit /= 1024;
             }
-            return "0 Bytes";
+            return string.Format("{0} Bytes", bytes);
         }
         public static Bitmap ResizeBitmap(Bitmap original, Size imageSize)
         {
@@ -301,9 +302,9 @@ namespace ADThumbnails
         /// </summary>
         public static EncoderParameter bitsToParam(string s)
         {
-            if (s == "32-bit") return new EncoderParameter(System.Drawing.Imaging.Encoder.ColorDepth, (byte)32);
-            if (s == "24-bit") return new EncoderParameter(System.Drawing.Imaging.Encoder.ColorDepth, (byte)24);
-            if (s == "8-bit") return new EncoderParameter(System.Drawing.Imaging.Encoder.ColorDepth, (byte)8);
+            if (s == "32-bit") return new EncoderParameter(System.Drawing.Imaging.Encoder.ColorDepth, (long)32);
+            if (s == "24-bit") return new EncoderParameter(System.Drawing.Imaging.Encoder.ColorDepth, (long)24);
+            if (s == "8-bit") return new EncoderParameter(System.Drawing.Imaging.Encoder.ColorDepth, (long)8);
             return null;
         }
         public static ImageCodecInfo GetEncoder(ImageFormat format)
@@ -440,14 +441,22 @@ namespace ADThumbnails
                             fileext = ".bmp";
                             thumbnail.Save(fullpath + fileext, ImageFormat.Bmp);
                         }
+                        else
+                        {
+                            fileext = GetEncoder(thumbnail.RawFormat).FilenameExtension.Split(';')[0].Substring(1).ToLower();
+                            thumbnail.Save(fullpath + fileext, thumbnail.RawFormat);
+                        }
                     }
                     output.Text += String.Format("{0:MM/dd/yyyy HH:mm:ss} {1}: Thumbnail successfully saved to {2}", DateTime.Now, checkProperty(sr.Properties, "cn", sr.Path), fullpath + fileext) + System.Environment.NewLine;
+                    thumbnail.Dispose();
+                    ms.Dispose();
                 }
                 catch (Exception e)
                 {
                     output.Text += String.Format("{0:MM/dd/yyyy HH:mm:ss} {1}: {2}", DateTime.Now, checkProperty(sr.Properties, "cn", sr.Path), e.Message) + System.Environment.NewLine;
                 }
             }
+            res.Dispose();
         }
         /// <summary>
         /// Loads an image for each matching account from a path or address built from imagesource
@@ -527,12 +536,14 @@ namespace ADThumbnails
                     setThumbnailForUser(sr.Path, i, out returnstr, username, password);
                     output.Text += String.Format("{0:MM/dd/yyyy HH:mm:ss} {1}: {2}", DateTime.Now, checkProperty(sr.Properties, "cn", sr.Path), returnstr) + System.Environment.NewLine;
                     pb.Dispose();
+                    i.Dispose();
                 }
                 catch (Exception e)
                 {
                     output.Text += String.Format("{0:MM/dd/yyyy HH:mm:ss} {1}: {2}", DateTime.Now, checkProperty(sr.Properties, "cn", sr.Path), e.Message) + System.Environment.NewLine;
                 }
             }
+            res.Dispose();
         }
         /// <summary>
         /// Performs a GET and returns true with the body in responseFromServer. On any exception it

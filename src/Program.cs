@@ -129,7 +129,7 @@ namespace ADThumbnails
                 { "ldapfilter=", "specify a ldap {searchfilter} for the search.",
                     v => ldapfilter = v },
                 { "ldapsubtree=", "specify if you want to use subtree search (true) or not ({false}).",
-                    v => ldapsubtree = bool.Parse(v) },        
+                    (bool v) => ldapsubtree = v },        
                 { "imagesource=", "{URL} or filepath with parameters to the image files to import.",
                     v => imagesource = v },
                 { "imagedest=", "destination {filename} without extension including parameters.",
@@ -147,7 +147,7 @@ namespace ADThumbnails
                 { "logfile=", "specify {filename} to write a log after operation completed.",
                     v => logfile = v },
                 { "logfileappend=", "use {true} for append to logfile or false for overwrite.",
-                    v => logfileappend = bool.Parse(v) }
+                    (bool v) => logfileappend = v }
             };
 
             // A malformed option shows its message and exits with no operation run.
@@ -199,9 +199,11 @@ namespace ADThumbnails
                 {
                     imgformat = ImageFormat.Jpeg;
                     ici = Functions.GetEncoder(imgformat);
-                    // For JPEG the quality text must parse as an integer. It is widened to long
-                    // because the Quality encoder parameter takes a long.
-                    ep = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)int.Parse(quality));
+                    // A quality that is not an integer, such as "auto" or none, leaves ep null and
+                    // the encoder's default quality applies. The Quality encoder parameter takes a long.
+                    int jpgquality;
+                    if (int.TryParse(quality, out jpgquality))
+                        ep = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)jpgquality);
                     fileextension = ".jpg";
                 } else if (strformat.ToLower() == "png") {
                     imgformat = ImageFormat.Png;

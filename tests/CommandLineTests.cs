@@ -2,7 +2,9 @@ using System;
 using System.Diagnostics;
 using System.DirectoryServices;
 using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace ADThumbnails.Tests
@@ -46,6 +48,18 @@ namespace ADThumbnails.Tests
             using (var exported = new Bitmap(Path.Combine(folder, "jroe.png"))) Assert.Equal(96, exported.Width);
             Assert.Contains("Max Mustermann: Index was out of range", log);
             Assert.False(File.Exists(Path.Combine(folder, "mmustermann.png")));
+
+            var tiff = new MemoryStream();
+            new Bitmap(96, 96).Save(tiff, ImageFormat.Tiff);
+            var jane = new DirectoryEntry(Support.Account("Jane Roe"));
+            jane.Properties["thumbnailPhoto"].Clear();
+            jane.Properties["thumbnailPhoto"].Add(tiff.ToArray());
+            jane.CommitChanges();
+            string[] export = { "--operation=export", "--ldapbase=" + Support.Users, "--ldapfilter=(objectClass=user)", "--ldapsubtree=true", "--imagedest=" + folder + "/{sAMAccountName}" };
+            Assert.Contains("Jane Roe: Thumbnail successfully saved to " + folder + "/jroe.tif", Support.Run(export));
+            Assert.True(File.Exists(Path.Combine(folder, "jroe.tif")));
+            Assert.Contains("Jane Roe: Thumbnail successfully saved to " + folder + "/jroe.jpg", Support.Run(export.Concat(new[] { "--imageformat=jpg" }).ToArray()));
+            Assert.True(File.Exists(Path.Combine(folder, "jroe.jpg")));
         }
 
         [Fact]

@@ -216,10 +216,12 @@ namespace System.DirectoryServices
         }
     }
 
-    public class SearchResultCollection : ReadOnlyCollectionBase
+    /// <summary>The results are read in full by FindAll; Dispose lets them go.</summary>
+    public class SearchResultCollection : ReadOnlyCollectionBase, IDisposable
     {
         internal void Add(SearchResult result) { InnerList.Add(result); }
         public SearchResult this[int index] { get { return (SearchResult)InnerList[index]; } }
+        public void Dispose() { InnerList.Clear(); }
     }
 
     public class SearchResult
