@@ -42,7 +42,8 @@ namespace ADThumbnails.Tests
             Functions.setThumbnailForUser(Support.Account("Jane Roe"), new Bitmap(Support.SaveImage(Color.Gold, 96, 96, folder + ".png")), out ignored);
             Functions.setThumbnailForUser(Support.Account("Max Mustermann"), null, out ignored);
 
-            string log = Support.Run("--operation=export", "--ldapbase=" + Support.Users, "--ldapfilter=(objectClass=user)", "--ldapsubtree=true", "--imagedest=" + folder + "/{sAMAccountName}", "--imageformat=png", "--imagequality=24-bit");
+            string[] export = { "--operation=export", "--ldapbase=" + Support.Users, "--ldapfilter=(objectClass=user)", "--ldapsubtree=true", "--imagedest=" + folder + "/{sAMAccountName}" };
+            string log = Support.Run(export.Concat(new[] { "--imageformat=png", "--imagequality=24-bit" }).ToArray());
 
             Assert.Contains("Jane Roe: Thumbnail successfully saved to " + folder + "/jroe.png", log);
             using (var exported = new Bitmap(Path.Combine(folder, "jroe.png"))) Assert.Equal(96, exported.Width);
@@ -55,7 +56,6 @@ namespace ADThumbnails.Tests
             jane.Properties["thumbnailPhoto"].Clear();
             jane.Properties["thumbnailPhoto"].Add(tiff.ToArray());
             jane.CommitChanges();
-            string[] export = { "--operation=export", "--ldapbase=" + Support.Users, "--ldapfilter=(objectClass=user)", "--ldapsubtree=true", "--imagedest=" + folder + "/{sAMAccountName}" };
             Assert.Contains("Jane Roe: Thumbnail successfully saved to " + folder + "/jroe.tif", Support.Run(export));
             Assert.True(File.Exists(Path.Combine(folder, "jroe.tif")));
             Assert.Contains("Jane Roe: Thumbnail successfully saved to " + folder + "/jroe.jpg", Support.Run(export.Concat(new[] { "--imageformat=jpg" }).ToArray()));
