@@ -327,16 +327,16 @@ namespace ADThumbnails
         /// </summary>
         public static void exportthumbnails(String baseDn, String searchfilter, bool subtree, String imagedest, ImageFormat format, ImageCodecInfo encoder, EncoderParameters encoderParams, String fileext, string username, string password, RichTextBox output)
         {
-            DirectoryEntry rootDSE;
+            DirectoryEntry searchRoot;
             if (username.Length > 0 && password .Length >0)
             {
-                rootDSE = new DirectoryEntry(baseDn, username, password);
+                searchRoot = new DirectoryEntry(baseDn, username, password);
             }
             else
             {
-                rootDSE = new DirectoryEntry(baseDn);
+                searchRoot = new DirectoryEntry(baseDn);
             }
-            DirectorySearcher searcher = new DirectorySearcher(rootDSE);
+            DirectorySearcher searcher = new DirectorySearcher(searchRoot);
             searcher.Filter = searchfilter;
             // Setting a page size makes the search page through results, so result sets larger
             // than the server's size limit are still returned.
@@ -465,16 +465,16 @@ namespace ADThumbnails
         /// </summary>
         public static void importthumbnails(String baseDn, String searchfilter, bool subtree, String imagesource, string username, string password, RichTextBox output)
         {
-            DirectoryEntry rootDSE;
+            DirectoryEntry searchRoot;
             if (username.Length > 0 && password.Length > 0)
             {
-                rootDSE = new DirectoryEntry(baseDn, username, password);
+                searchRoot = new DirectoryEntry(baseDn, username, password);
             }
             else
             {
-                rootDSE = new DirectoryEntry(baseDn);
+                searchRoot = new DirectoryEntry(baseDn);
             }
-            DirectorySearcher searcher = new DirectorySearcher(rootDSE);
+            DirectorySearcher searcher = new DirectorySearcher(searchRoot);
             searcher.Filter = searchfilter;
             searcher.PageSize = 1000;
             searcher.PropertiesToLoad.Add("cn");
