@@ -295,7 +295,7 @@ namespace ADThumbnails
             return getThumbnailFromUser(ent.Properties);
         }
         #endregion
-        #region "Spreadsheet Specific Functions"
+        #region "Image Encoder Functions"
         /// <summary>
         /// Maps the UI colour-depth label to an encoder parameter. Any other label returns null,
         /// which the export treats as "no encoder parameters".
