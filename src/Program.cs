@@ -203,7 +203,7 @@ namespace ADThumbnails
                     // the encoder's default quality applies. The Quality encoder parameter takes a long.
                     int jpgquality;
                     if (int.TryParse(quality, out jpgquality))
-                        ep = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)jpgquality);
+                        ep = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, jpgquality);
                     fileextension = ".jpg";
                 } else if (strformat.ToLower() == "png") {
                     imgformat = ImageFormat.Png;
